@@ -60,6 +60,8 @@ namespace TrainCapacityTweaks {
         /// </summary>
         public override void RegisterPrototypes(ProtoRegistrator registrator) {
             try {
+                TrainCapacityTweaksConfig.Load(JsonConfig);
+                registrator.RegisterData<TrainCapacityTweaksData>();
                 InitializeFieldInfos();
 
                 bool enableWagonCapacities = JsonConfig.GetBool("modify_wagon_capacities", true);
