@@ -127,7 +127,8 @@ namespace TrainCapacityTweaks {
         }
 
         private static string Unescape(string s) =>
-            s.Replace("\\\"", "\"").Replace("\\\\", "\\").Replace("\\n", "\n").Replace("\\t", "\t");
+            System.Text.RegularExpressions.Regex.Replace(s, @"\\([""\\nt])", m =>
+                m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value == "t" ? "\t" : m.Groups[1].Value);
 
         private static void AddRange(this Dictionary<string, string> dict, Dictionary<string, string> other) {
             foreach (var kv in other) dict[kv.Key] = kv.Value;

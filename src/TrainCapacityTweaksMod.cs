@@ -401,12 +401,17 @@ namespace TrainCapacityTweaks {
             int locomotivePowerMultiplier = JsonConfig.GetInt("locomotive_power_multiplier", 100);
             int locomotiveTractiveEffortMultiplier = JsonConfig.GetInt("locomotive_tractive_effort_multiplier", 100);
             bool protectOverflow = JsonConfig.GetBool("protect_overflow", true);
+            int tenderSpeedMult = JsonConfig.GetInt("tender_speed_multiplier", 100);
+            int tenderPowerMult = JsonConfig.GetInt("tender_power_multiplier", 100);
+            int tenderTractiveMult = JsonConfig.GetInt("tender_tractive_multiplier", 100);
 
-            // With every locomotive multiplier at 100, nothing is read or written, including the
-            // global speed cap and tender settings.
+            // With every locomotive, tender and electric multiplier at 100, nothing is written,
+            // including the global speed cap.
             bool hasLocomotiveModifications = locomotiveSpeedMultiplier != 100 ||
                                                locomotivePowerMultiplier != 100 ||
-                                               locomotiveTractiveEffortMultiplier != 100;
+                                               locomotiveTractiveEffortMultiplier != 100 ||
+                                               tenderSpeedMult != 100 || tenderPowerMult != 100 || tenderTractiveMult != 100 ||
+                                               JsonConfig.GetInt("electric_locomotive_power_multiplier", 100) != 100;
 
             if (!hasLocomotiveModifications) {
                 return;
@@ -416,10 +421,6 @@ namespace TrainCapacityTweaks {
             Fix32 speedMult = Fix32.FromFloat(locomotiveSpeedMultiplier / 100f);
             Fix32 powerMult = Fix32.FromFloat(locomotivePowerMultiplier / 100f);
             Fix32 tractiveMult = Fix32.FromFloat(locomotiveTractiveEffortMultiplier / 100f);
-
-            int tenderSpeedMult = JsonConfig.GetInt("tender_speed_multiplier", 100);
-            int tenderPowerMult = JsonConfig.GetInt("tender_power_multiplier", 100);
-            int tenderTractiveMult = JsonConfig.GetInt("tender_tractive_multiplier", 100);
 
             Fix32 tenderSpeedMultFix = Fix32.FromFloat(tenderSpeedMult / 100f);
             Fix32 tenderPowerMultFix = Fix32.FromFloat(tenderPowerMult / 100f);
@@ -603,8 +604,8 @@ namespace TrainCapacityTweaks {
                 return;
             }
 
-            // The shared air-drag multiplier and the per-car drag fields are both scaled by the
-            // same factor, so their effects compound.
+            // Air drag is scaled once, through the shared air-drag multiplier. The per-car drag
+            // fields are scaled instead only when that shared field cannot be found.
             if (airDragMultiplier != 100) {
                 ModifyTrainStaticDataAirDrag(airDragMultiplier);
             }
@@ -613,7 +614,7 @@ namespace TrainCapacityTweaks {
                 ModifyRollingResistance(registrator, rollingResistanceMultiplier);
             }
 
-            if (airDragMultiplier != 100) {
+            if (airDragMultiplier != 100 && s_trainStaticDataAirDragFunField == null) {
                 ModifyDragCoefficients(registrator, airDragMultiplier);
             }
 

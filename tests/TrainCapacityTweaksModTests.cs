@@ -94,7 +94,7 @@ namespace TrainCapacityTweaks.Tests {
                 "air_drag_multiplier=50", "rolling_resistance_multiplier=200", "turn_speed_penalty_reduction=25");
             Assert.Equal(0.5f, TrainStaticData.AIR_DRAG_FUN_MULTIPLIER.ToFloat());
             foreach (TrainCarBaseProto car in new TrainCarBaseProto[] { wagon, locomotive }) {
-                Assert.Equal(new[] { Fix(4f), Fix(0.5f), Fix(0.25f), Fix(4f), Fix(1f) }, Physics(car));
+                Assert.Equal(new[] { Fix(4f), Fix(1f), Fix(0.5f), Fix(8f), Fix(2f) }, Physics(car));
             }
             Assert.Equal(Fix(0.625f), track.MaxSpeedTilesPerTick.Value);
         }
@@ -173,11 +173,10 @@ namespace TrainCapacityTweaks.Tests {
             var byType = Locomotive(new TenderWagonProto("CoalCar"), 1f, 1000, 100f);
             var byId = Locomotive(new LocomotiveProto("SteamTENDER"), 1f, 1000, 100f);
             var locomotive = Locomotive(new LocomotiveProto("LocomotiveT1"), 1f, 1000, 100f);
-            Run(Db(byType, byId, locomotive), "tender_power_multiplier=50");
-            Assert.Equal((1000, 1000, 1000), (byType.EnginePowerKw.Kw, byId.EnginePowerKw.Kw, locomotive.EnginePowerKw.Kw));
-
-            Run(Db(byType, byId, locomotive), "locomotive_power_multiplier=200", "tender_power_multiplier=50");
-            Assert.Equal((500, 500, 2000), (byType.EnginePowerKw.Kw, byId.EnginePowerKw.Kw, locomotive.EnginePowerKw.Kw));
+            var electric = Locomotive(new ElectricLocomotiveProto("ElectricLocomotiveT1", new Electricity(500)), 1f, 1000, 100f);
+            Run(Db(byType, byId, locomotive, electric), "tender_power_multiplier=50", "electric_locomotive_power_multiplier=200");
+            Assert.Equal((500, 500, 1000, 1000), (byType.EnginePowerKw.Kw, byId.EnginePowerKw.Kw, locomotive.EnginePowerKw.Kw, electric.EnginePowerKw.Kw));
+            Assert.Equal(1000, electric.PowerRequired.Kw);
         }
 
         [Fact]
