@@ -428,19 +428,19 @@ namespace TrainCapacityTweaks {
 
             // Fallback cap used when Train.MAX_SPEED cannot be found by reflection. It also feeds
             // the abnormal-speed check below.
-            RelTile1f originalTrainMaxSpeed = new RelTile1f(Fix32.FromFloat(2.0f));
+            RelTile1f trainMaxSpeed = new RelTile1f(Fix32.FromFloat(2.0f));
             if (s_trainMaxSpeedField != null) {
-                originalTrainMaxSpeed = (RelTile1f)s_trainMaxSpeedField.GetValue(null);
+                trainMaxSpeed = (RelTile1f)s_trainMaxSpeedField.GetValue(null);
             }
 
             // The global cap is only ever raised, never lowered. A multiplier of 100 or below
             // keeps the stock cap, and slower cars are then handled only per car.
             if (locomotiveSpeedMultiplier > 100 && s_trainMaxSpeedField != null) {
-                Fix32 newTrainMaxSpeedValue = originalTrainMaxSpeed.Value * speedMult;
+                Fix32 newTrainMaxSpeedValue = trainMaxSpeed.Value * speedMult;
                 RelTile1f newTrainMaxSpeed = new RelTile1f(newTrainMaxSpeedValue);
                 s_trainMaxSpeedField.SetValue(null, newTrainMaxSpeed);
                 // Later per-car clamping compares against the new cap, not the stock one.
-                originalTrainMaxSpeed = newTrainMaxSpeed;
+                trainMaxSpeed = newTrainMaxSpeed;
             }
 
             int modifiedCount = 0;
@@ -469,7 +469,7 @@ namespace TrainCapacityTweaks {
                         // value, for example from an earlier wrapped multiply. It is left
                         // untouched rather than scaled further. With the fallback cap of 2.0 the
                         // threshold is 20.0.
-                        if (currentSpeed.Value > originalTrainMaxSpeed.Value * Fix32.FromFloat(10f)) {
+                        if (currentSpeed.Value > trainMaxSpeed.Value * Fix32.FromFloat(10f)) {
                             Log.Warning($"[TrainCapacityTweaks] Skipping speed modification for {loco.Id}: " +
                                 $"current speed {currentSpeed} is abnormally high (possible overflow)");
                         } else {
@@ -483,8 +483,8 @@ namespace TrainCapacityTweaks {
                             // car can never be set faster than the train-wide limit. For example,
                             // cap 2.0 and multiplier 150 give a cap of 3.0, and a car at 2.5 is
                             // clamped to 3.0.
-                            if (newSpeedValue > originalTrainMaxSpeed.Value) {
-                                newSpeedValue = originalTrainMaxSpeed.Value;
+                            if (newSpeedValue > trainMaxSpeed.Value) {
+                                newSpeedValue = trainMaxSpeed.Value;
                             }
 
                             RelTile1f newSpeed = new RelTile1f(newSpeedValue);
