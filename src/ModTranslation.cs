@@ -88,8 +88,7 @@ namespace TrainCapacityTweaks {
         /// format string fails.
         /// </summary>
         public static LocStrFormatted LocFmt(string template, params object[] args) {
-            string fmtStr = GetFmt(template, args);
-            return new LocStrFormatted(fmtStr);
+            return new LocStrFormatted(GetFmt(template, args));
         }
 
         /// <summary>

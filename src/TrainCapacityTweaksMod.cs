@@ -48,8 +48,7 @@ namespace TrainCapacityTweaks {
 
         private void LoadTranslations() {
             try {
-                string modRoot = Manifest.RootDirectoryPath;
-                ModTranslation.Initialize(modRoot);
+                ModTranslation.Initialize(Manifest.RootDirectoryPath);
             } catch (Exception ex) {
                 Log.Warning($"[TrainCapacityTweaks] Failed to load translations: {ex.Message}");
             }
