@@ -403,6 +403,7 @@ namespace TrainCapacityTweaks {
             int tenderSpeedMult = JsonConfig.GetInt("tender_speed_multiplier", 100);
             int tenderPowerMult = JsonConfig.GetInt("tender_power_multiplier", 100);
             int tenderTractiveMult = JsonConfig.GetInt("tender_tractive_multiplier", 100);
+            int elecPowerMult = JsonConfig.GetInt("electric_locomotive_power_multiplier", 100);
 
             // With every locomotive, tender and electric multiplier at 100, nothing is written,
             // including the global speed cap.
@@ -410,7 +411,7 @@ namespace TrainCapacityTweaks {
                                                locomotivePowerMultiplier != 100 ||
                                                locomotiveTractiveEffortMultiplier != 100 ||
                                                tenderSpeedMult != 100 || tenderPowerMult != 100 || tenderTractiveMult != 100 ||
-                                               JsonConfig.GetInt("electric_locomotive_power_multiplier", 100) != 100;
+                                               elecPowerMult != 100;
 
             if (!hasLocomotiveModifications) {
                 return;
@@ -517,9 +518,6 @@ namespace TrainCapacityTweaks {
                     if (s_trainsDlcAvailable && s_electricLocomotivePowerRequiredField != null) {
                         bool isElectric = s_electricLocomotiveType.IsAssignableFrom(loco.GetType());
                         if (isElectric) {
-                            // The electric multiplier is read from config for each electric
-                            // locomotive, though it yields the same value each time.
-                            int elecPowerMult = JsonConfig.GetInt("electric_locomotive_power_multiplier", 100);
                             bool elecPowerMod = elecPowerMult != 100;
 
                             if (elecPowerMod) {
